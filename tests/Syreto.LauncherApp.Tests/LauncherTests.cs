@@ -55,9 +55,9 @@ public sealed class LauncherTests : IDisposable
 
     private void ImportProfile() => Directory.CreateDirectory(Path.Combine(home, "config", "com.kesomannen.gale", "valheim", "profiles", "Syreto", "BepInEx"));
 
-    private static Process Mono(string arguments)
+    private static Process Mono(string mode)
     {
-        Process process = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+        Process process = Process.Start(new ProcessStartInfo("mono", "\"" + Exe + "\" " + mode) { UseShellExecute = false, RedirectStandardOutput = true });
         process.WaitForExit();
         return process;
     }
@@ -65,7 +65,7 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public void SelfTestPrintsConfiguration()
     {
-        Process process = Mono("\"" + Exe + "\" --self-test");
+        Process process = Mono("--self-test");
         Assert.Equal("Syreto launcher configuration OK; profile=XEOTJ3", process.StandardOutput.ReadToEnd().Trim());
         Assert.Equal(0, process.ExitCode);
     }
@@ -75,7 +75,7 @@ public sealed class LauncherTests : IDisposable
     {
         string report = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher-integration-check.txt");
         File.Delete(report);
-        Assert.Equal(1, Mono("\"" + Exe + "\" --integration-check").ExitCode);
+        Assert.Equal(1, Mono("--integration-check").ExitCode);
         Assert.Equal("FAIL: Gale launch target not ready.", File.ReadAllText(report));
     }
 
@@ -119,8 +119,7 @@ public sealed class LauncherTests : IDisposable
         InstallGale(home);
         ImportProfile();
         string valheim = Path.Combine(home, "valheim");
-        File.Copy("/bin/sleep", valheim);
-        Process.Start("chmod", "+x " + valheim).WaitForExit();
+        Process.Start("cp", "/bin/sleep " + valheim).WaitForExit();
         Process game = Process.Start(valheim, "30");
         try
         {
